@@ -92,6 +92,38 @@ namespace System
         /// <returns></returns>
         public static Guid ToGuid(this object helper) => helper.ToGuid(Guid.Empty);
 
+        // The overloads below give back a value already of the type as it is, read text that
+        // parses, and give the default for null, DBNull and text that does not parse.
+
+        public static Boolean ToBoolean(this object helper, Boolean defaultValue) => helper is Boolean value ? value : Boolean.TryParse(helper.ToText(), out value) ? value : defaultValue;
+
+        public static Int64 ToLong(this object helper, Int64 defaultValue) => helper is Int64 value ? value : Int64.TryParse(helper.ToText(), out value) ? value : defaultValue;
+
+        public static Single ToFloat(this object helper, Single defaultValue) => helper is Single value ? value : Single.TryParse(helper.ToText(), out value) ? value : defaultValue;
+
+        public static Double ToDouble(this object helper, Double defaultValue) => helper is Double value ? value : Double.TryParse(helper.ToText(), out value) ? value : defaultValue;
+
+        public static Decimal ToDecimal(this object helper, Decimal defaultValue) => helper is Decimal value ? value : Decimal.TryParse(helper.ToText(), out value) ? value : defaultValue;
+
+        public static Int32 ToInt(this object helper, Int32 defaultValue) => helper is Int32 value ? value : Int32.TryParse(helper.ToText(), out value) ? value : defaultValue;
+
+        public static DateTime ToDateTime(this object helper, DateTime defaultValue) => helper is DateTime value ? value : DateTime.TryParse(helper.ToText(), out value) ? value : defaultValue;
+
+        /// <summary>
+        /// 32 characters without hyphens are read as a Guid too.
+        /// </summary>
+        public static Guid ToGuid(this object helper, Guid defaultValue) => helper is Guid value ? value : Guid.TryParse(_RegxGuid.Replace(helper.ToText(), "$1-$2-$3-$4-$5"), out value) ? value : defaultValue;
+
+        /// <summary>
+        /// A null default gives TimeSpan.Zero.
+        /// </summary>
+        public static TimeSpan ToTimeSpan(this object helper, TimeSpan? defaultValue) => helper is TimeSpan value ? value : TimeSpan.TryParse(helper.ToText(), out value) ? value : defaultValue ?? TimeSpan.Zero;
+
+        /// <summary>
+        /// The trimmed text of a value; null and DBNull give "".
+        /// </summary>
+        private static string ToText(this object helper) => helper == null || helper is DBNull ? string.Empty : helper.ToString().Trim();
+
         #endregion
 
         #region -- Enum To Helper --
