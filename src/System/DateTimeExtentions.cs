@@ -293,7 +293,7 @@ namespace System
             }
             else
             {
-                if (referenceDate.Day > 1 && referenceDate.Day < settlementDay)
+                if (referenceDate.Day < settlementDay)
                 {
                     // 本月未到结账日，属于上月周期
                     baseDate = referenceDate.AddMonths(-1);

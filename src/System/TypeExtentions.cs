@@ -284,6 +284,13 @@ namespace System
 
 
         /// <summary>
+        /// Gets the assembly that declares the type.
+        /// </summary>
+        /// <param name="type">The type.</param>
+        /// <returns></returns>
+        public static Assembly GetCurrentAssembly(this Type type) => type.Assembly;
+
+        /// <summary>
         /// Gets the type to validate.
         /// </summary>
         /// <param name="type">The type.</param>

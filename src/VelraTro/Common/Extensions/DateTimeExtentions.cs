@@ -1,4 +1,5 @@
 using System.Data.SqlTypes;
+using VelraTro.Localization;
 
 namespace VelraTro.Common.Extensions;
 
