@@ -9,7 +9,7 @@ public static partial class ExcelImportHelper
     /// Reads only the worksheet named "Sheet1" and returns null when the workbook has none; row 1
     /// supplies the column names and every later row supplies data.
     /// </summary>
-    internal static System.Data.DataTable GetExcelData<TItem>(string excelPath)
+    public static System.Data.DataTable GetExcelData<TItem>(string excelPath)
     {
         using (var document = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(excelPath, false))
         {

@@ -793,7 +793,7 @@ namespace VelraTro.Common.Office
                                 paragraph.AppendChild(new Run(new Text(" ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }));
                             }
 
-                            paragraph.AppendChild(drawing);
+                            paragraph.AppendChild(new Run(drawing));
                         }
                     }
                     catch (UriFormatException uriEx)
