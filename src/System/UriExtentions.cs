@@ -32,8 +32,8 @@ public static class UriExtentions
     /// </summary>
     public static string UploadByFormData(this Uri uri, string typeName, Stream stream, string fileName, IDictionary<string, string>? headers = null)
     {
-        var content = new MultipartFormDataContent { { new StreamContent(stream), typeName, fileName } };
-        using var request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = content };
+        // Not disposed here: the stream stays the caller's.
+        var request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = new MultipartFormDataContent { { new StreamContent(stream), typeName, fileName } } };
         return Send(new HttpClientHandler(), request, headers);
     }
 
