@@ -26,7 +26,7 @@ public static partial class ExcelImportHelper
 
         if (dataType == CellValues.Boolean)
         {
-            return (value == "1").ToString();
+            return (value == "1" || value == "true").ToString();
         }
 
         if ((type == typeof(DateTime) || type == typeof(DateTime?)) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var oaDate))
