@@ -16,10 +16,11 @@ public static class UriExtentions
     public static string GetRequestTextByXml(this Uri uri, HttpMethod method, string xml, string certificate, string password, IDictionary<string, string>? headers = null)
     {
         var handler = new HttpClientHandler();
-        if (!string.IsNullOrWhiteSpace(certificate))
+        using var clientCertificate = string.IsNullOrWhiteSpace(certificate) ? null : X509CertificateLoader.LoadPkcs12FromFile(certificate, password);
+        if (clientCertificate != null)
         {
             handler.ClientCertificateOptions = ClientCertificateOption.Manual;
-            handler.ClientCertificates.Add(X509CertificateLoader.LoadPkcs12FromFile(certificate, password));
+            handler.ClientCertificates.Add(clientCertificate);
         }
 
         using var request = new HttpRequestMessage(method, uri) { Content = new StringContent(xml, Encoding.UTF8, "text/xml") };
