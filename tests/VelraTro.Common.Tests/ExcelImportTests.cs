@@ -15,28 +15,38 @@ public class ExcelImportTests
         [JsonProperty("born_on")] public DateTime Born { get; set; }
         public string Name { get; set; }
         public bool Ok { get; set; }
+        public decimal Price { get; set; }
+    }
+
+    public class Loose
+    {
+        [JsonProperty(Required = Required.Always)] public int? Id { get; set; }
+        public DateTime? Born { get; set; }
     }
 
     static Cell Inline(string s) => new() { DataType = CellValues.InlineString, InlineString = new InlineString(new Text(s)) };
 
-    // strings go to the shared string table; CellValue(bool) writes "true"/"false", as Excel reads them
+    // strings go to the shared string table, made only when one is written; CellValue(bool) writes
+    // "true"/"false", as Excel reads them; ("C2", v) gives the cell a reference
     static string Book(string sheet, params object[][] rows)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "b.xlsx");
         using var d = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook);
         var wb = d.AddWorkbookPart();
-        var sst = wb.AddNewPart<SharedStringTablePart>();
-        sst.SharedStringTable = new SharedStringTable();
+        SharedStringTable sst = null;
+        static Cell At(Cell c, string at) { c.CellReference = at; return c; }
+        Cell Make(object v) => v switch
+        {
+            Cell c => c,
+            (string at, object o) => At(Make(o), at),
+            string s => new Cell { DataType = CellValues.SharedString, CellValue = new CellValue((sst ??= wb.AddNewPart<SharedStringTablePart>().SharedStringTable = new()).AppendChild(new SharedStringItem(new Text(s))).ElementsBefore().Count()) },
+            bool b => new Cell { DataType = CellValues.Boolean, CellValue = new CellValue(b) },
+            _ => new Cell { CellValue = new CellValue(Convert.ToDouble(v)) },
+        };
         var data = new SheetData();
         uint r = 1;
         foreach (var row in rows)
-            data.Append(new Row(row.Select(v => v switch
-            {
-                Cell c => c,
-                string s => new Cell { DataType = CellValues.SharedString, CellValue = new CellValue(sst.SharedStringTable.AppendChild(new SharedStringItem(new Text(s))).ElementsBefore().Count()) },
-                bool b => new Cell { DataType = CellValues.Boolean, CellValue = new CellValue(b) },
-                _ => new Cell { CellValue = new CellValue(Convert.ToDouble(v)) },
-            })) { RowIndex = r++ });
+            data.Append(new Row(row.Select(Make)) { RowIndex = r++ });
         var ws = wb.AddNewPart<WorksheetPart>();
         ws.Worksheet = new Worksheet(data);
         wb.Workbook = new Workbook(new Sheets(new Sheet { Name = sheet, SheetId = 1, Id = wb.GetIdOfPart(ws) }));
@@ -82,5 +92,31 @@ public class ExcelImportTests
     public void WorkbookWithoutSheet1GivesNull()
     {
         Assert.Null(ExcelImportHelper.GetExcelData<Item>(Book("Data", ["Id"], [1])));
+    }
+
+    [Fact]
+    public void PairsCellsWithHeadersByReferenceAndLeavesBlanksEmpty()
+    {
+        var path = Book("Sheet1",
+            [("B1", "Id"), ("C1", "Name"), ("D1", "Price"), ("E1", "Note")],
+            [("B2", 2), ("D2", 3.75), ("E2", "second")],
+            [("B3", 3), ("C3", "Cherry"), ("D3", new Cell()), ("E3", "third")],
+            [("B4", ""), ("C4", "no code"), ("D4", 5)]);
+
+        var dt = ExcelImportHelper.GetExcelData<Item>(path);
+
+        Assert.Equal([[2, DBNull.Value, 3.75m, "second"], [3, "Cherry", DBNull.Value, "third"], [DBNull.Value, "no code", 5m, DBNull.Value]],
+            dt.Rows.Cast<DataRow>().Select(r => r.ItemArray));
+    }
+
+    [Fact]
+    public void ReadsNullableAndUnnamedJsonPropertiesFromInlineStrings()
+    {
+        var path = Book("Sheet1", [Inline("Id"), Inline("Born")], [1, 40000]);
+
+        var dt = ExcelImportHelper.GetExcelData<Loose>(path);
+
+        Assert.Equal([typeof(int), typeof(DateTime)], dt.Columns.Cast<DataColumn>().Select(c => c.DataType));
+        Assert.Equal([1, new DateTime(1899, 12, 30).AddDays(40000)], dt.Rows[0].ItemArray);
     }
 }

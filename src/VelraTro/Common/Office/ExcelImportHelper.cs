@@ -19,11 +19,12 @@ public static partial class ExcelImportHelper
                 return null!;
             }
             var worksheet = (DocumentFormat.OpenXml.Packaging.WorksheetPart)document.WorkbookPart.GetPartById((string)sheets.First().Id!);
-            // This assumes the workbook has a shared string table; the null-forgiving operator
-            // adds no check here.
-            var stringTable = document.WorkbookPart.SharedStringTablePart!.SharedStringTable;
+            // A workbook of inline strings and numbers has no shared string table.
+            var stringTable = document.WorkbookPart.SharedStringTablePart?.SharedStringTable;
             var data = worksheet.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Row>();
             System.Data.DataTable dt = new System.Data.DataTable("Excel");
+            // The sheet's zero-based column of each header cell, and the DataTable column it made.
+            var columns = new Dictionary<int, int>();
 
             #region D数据格式类型
 
@@ -35,9 +36,9 @@ public static partial class ExcelImportHelper
                 // A JSON name takes priority over the property name, matched case-insensitively.
                 // The first property to claim a name keeps it, and later duplicates fall back to
                 // their own property names.
-                if (attribute != null && !requiredAttributes.ContainsKey(attribute.PropertyName!))
+                if (attribute?.PropertyName != null && !requiredAttributes.ContainsKey(attribute.PropertyName))
                 {
-                    requiredAttributes.Add(attribute.PropertyName!, propertyInfo.PropertyType);
+                    requiredAttributes.Add(attribute.PropertyName, propertyInfo.PropertyType);
                 }
                 else if (!requiredAttributes.ContainsKey(propertyInfo.Name))
                 {
@@ -53,11 +54,11 @@ public static partial class ExcelImportHelper
                 // stored row is lower down gets no columns.
                 if (row.RowIndex == 1)
                 {
-                    GetDataColumn(row, stringTable, requiredAttributes, ref dt);
+                    GetDataColumn(row, stringTable, requiredAttributes, columns, ref dt);
                 }
                 else
                 {
-                    GetDataRow(row, stringTable, ref dt);
+                    GetDataRow(row, stringTable, columns, ref dt);
                 }
             }
 
@@ -65,12 +66,14 @@ public static partial class ExcelImportHelper
         }
     }
 
-    private static void GetDataColumn(DocumentFormat.OpenXml.Spreadsheet.Row row, DocumentFormat.OpenXml.Spreadsheet.SharedStringTable stringTable, System.Collections.Generic.IDictionary<string, System.Type> colTypes, ref System.Data.DataTable dt)
+    private static void GetDataColumn(DocumentFormat.OpenXml.Spreadsheet.Row row, DocumentFormat.OpenXml.Spreadsheet.SharedStringTable stringTable, System.Collections.Generic.IDictionary<string, System.Type> colTypes, IDictionary<int, int> columns, ref System.Data.DataTable dt)
     {
         Dictionary<string, int> columnCount = new Dictionary<string, int>();
+        var position = -1;
         foreach (var cell in row.Cast<DocumentFormat.OpenXml.OpenXmlElement>())
         {
             DocumentFormat.OpenXml.Spreadsheet.Cell c = (DocumentFormat.OpenXml.Spreadsheet.Cell)cell;
+            position = GetColumnPosition(c, position);
             string value = GetValue(c, stringTable, null);
 
             if (!string.IsNullOrWhiteSpace(value))
@@ -79,11 +82,11 @@ public static partial class ExcelImportHelper
             }
 
             System.Data.DataColumn dc;
-            // A header that matches a property name or JSON name takes that property's type; any
-            // other header becomes a string column.
+            // A header that matches a property name or JSON name takes that property's type (a
+            // nullable one its underlying type); any other header becomes a string column.
             if (colTypes != null && colTypes.TryGetValue(value, out var type))
             {
-                dc = new System.Data.DataColumn(value, type);
+                dc = new System.Data.DataColumn(value, Nullable.GetUnderlyingType(type) ?? type);
             }
             else
             {
@@ -102,42 +105,37 @@ public static partial class ExcelImportHelper
                 dc.ColumnName = dc.ColumnName + (columnCount[dc.ColumnName]++).ToString();
             }
 
+            columns[position] = dt.Columns.Count;
             dt.Columns.Add(dc);
         }
     }
 
-    private static void GetDataRow(DocumentFormat.OpenXml.Spreadsheet.Row row, DocumentFormat.OpenXml.Spreadsheet.SharedStringTable stringTable, ref System.Data.DataTable dt)
+    private static void GetDataRow(DocumentFormat.OpenXml.Spreadsheet.Row row, DocumentFormat.OpenXml.Spreadsheet.SharedStringTable stringTable, IDictionary<int, int> columns, ref System.Data.DataTable dt)
     {
         var dr = dt.NewRow();
 
-        var cellIndex = 0;
+        var position = -1;
         var hasData = false;
         foreach (var cell in row.Cast<DocumentFormat.OpenXml.OpenXmlElement>())
         {
             DocumentFormat.OpenXml.Spreadsheet.Cell c = (DocumentFormat.OpenXml.Spreadsheet.Cell)cell;
-            // Cells are paired with columns by position rather than by cell reference, so a sparse
-            // row that omits empty cells shifts its values left.
+            // Each cell goes to the column whose header cell has the same column letters, so an
+            // omitted empty cell shifts nothing; a cell outside the header's columns is not read.
+            position = GetColumnPosition(c, position);
+            if (!columns.TryGetValue(position, out var cellIndex))
+            {
+                continue;
+            }
             string value = GetValue(c, stringTable, dt.Columns[cellIndex].DataType);
 
-            if (!string.IsNullOrWhiteSpace(value))
-            {
-                value = value.Trim();
-            }
-
-            // A blank leading cell is skipped without advancing cellIndex, so the next value lands
-            // in column 0.
-            if (cellIndex == 0 && string.IsNullOrWhiteSpace(value))
+            // A blank cell leaves its column DBNull.
+            if (string.IsNullOrWhiteSpace(value))
             {
                 continue;
             }
 
-            if (!hasData && !string.IsNullOrWhiteSpace(value))
-            {
-                hasData = true;
-            }
-
-            dr[cellIndex] = value;
-            cellIndex++;
+            hasData = true;
+            dr[cellIndex] = value.Trim();
         }
 
         // Rows where every cell is blank are dropped instead of being added as empty records.
@@ -145,6 +143,16 @@ public static partial class ExcelImportHelper
         {
             dt.Rows.Add(dr);
         }
+    }
+
+    /// <summary>
+    /// The zero-based column of the cell's reference ("C3" gives 2); a cell without a reference
+    /// takes the column after the previous cell's.
+    /// </summary>
+    private static int GetColumnPosition(DocumentFormat.OpenXml.Spreadsheet.Cell cell, int previous)
+    {
+        var reference = cell.CellReference?.Value;
+        return reference == null ? previous + 1 : ExcelColumnHelper.GetZeroBasedIndexFromName(new string(reference.TakeWhile(char.IsLetter).ToArray()));
     }
 
     private static bool IsContainsColumn(System.Data.DataTable dt, string columnName)
