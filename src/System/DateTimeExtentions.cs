@@ -267,25 +267,25 @@ namespace System
         /// </returns>
         private static SettlementCycle GetCustomSettlementCycle(DateTime referenceDate, int settlementDay, bool isPeriodEndingAtSettlementDay = true, bool allowBeyondToday = true)
         {
-            // Building a date from settlementDay throws ArgumentOutOfRangeException when the base
-            // month is shorter, for example 31 in April or 30 in February.
+            // In a month shorter than settlementDay, that month's last day is its settlement day.
+            DateTime SettlementDate(DateTime month) => new DateTime(month.Year, month.Month, Math.Min(settlementDay, DateTime.DaysInMonth(month.Year, month.Month)));
             var baseDate = referenceDate;
             DateTime start, end, belong;
 
             if (isPeriodEndingAtSettlementDay)
             {
-                if (referenceDate.Day >= settlementDay)
+                if (referenceDate > SettlementDate(referenceDate))
                 {
                     // 本月已过结账日，属于下月结账周期
                     baseDate = referenceDate.AddMonths(1);
                 }
 
-                // Example with settlementDay 25: reference 2024-03-10 gives 2024-02-25 to
-                // 2024-03-24, belonging to March. Reference 2024-03-25 moves to April and gives
-                // 2024-03-25 to 2024-04-24, belonging to April. The belonging month is the month
-                // of the end date.
-                DateTime monthEnd = new DateTime(baseDate.Year, baseDate.Month, settlementDay).AddDays(-1);
-                DateTime monthStart = monthEnd.AddMonths(-1).AddDays(1);
+                // Example with settlementDay 25: reference 2024-03-10 or 2024-03-25 gives
+                // 2024-02-26 to 2024-03-25, belonging to March. Reference 2024-03-26 moves to April
+                // and gives 2024-03-26 to 2024-04-25, belonging to April. The belonging month is
+                // the month of the end date.
+                DateTime monthEnd = SettlementDate(baseDate);
+                DateTime monthStart = SettlementDate(baseDate.AddMonths(-1)).AddDays(1);
 
                 belong = new DateTime(baseDate.Year, baseDate.Month, 1);
                 start = monthStart;
@@ -293,7 +293,7 @@ namespace System
             }
             else
             {
-                if (referenceDate.Day < settlementDay)
+                if (referenceDate < SettlementDate(referenceDate))
                 {
                     // 本月未到结账日，属于上月周期
                     baseDate = referenceDate.AddMonths(-1);
@@ -301,8 +301,8 @@ namespace System
 
                 // Example with settlementDay 25: reference 2024-03-10 moves to February and gives
                 // 2024-02-25 to 2024-03-24, belonging to February, the month of the start date.
-                DateTime monthStart = new DateTime(baseDate.Year, baseDate.Month, settlementDay);
-                DateTime monthEnd = monthStart.AddMonths(1).AddDays(-1);
+                DateTime monthStart = SettlementDate(baseDate);
+                DateTime monthEnd = SettlementDate(baseDate.AddMonths(1)).AddDays(-1);
 
                 belong = new DateTime(baseDate.Year, baseDate.Month, 1);
                 start = monthStart;
