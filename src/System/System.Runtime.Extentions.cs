@@ -92,20 +92,21 @@ namespace System
         /// <returns></returns>
         public static Guid ToGuid(this object helper) => helper.ToGuid(Guid.Empty);
 
-        // The overloads below give back a value already of the type as it is, read text that
-        // parses, and give the default for null, DBNull and text that does not parse.
+        // The overloads below give back a value already of the type as it is, convert a number or
+        // enum of another type by its value (the Boolean to Decimal ones), read text that parses,
+        // and give the default for null, DBNull and anything that does not convert or fit.
 
-        public static Boolean ToBoolean(this object helper, Boolean defaultValue) => helper is Boolean value ? value : Boolean.TryParse(helper.ToText(), out value) ? value : defaultValue;
+        public static Boolean ToBoolean(this object helper, Boolean defaultValue) => helper is Boolean value ? value : helper.ToNumber(typeof(Boolean)) is Boolean number ? number : Boolean.TryParse(helper.ToText(), out value) ? value : defaultValue;
 
-        public static Int64 ToLong(this object helper, Int64 defaultValue) => helper is Int64 value ? value : Int64.TryParse(helper.ToText(), out value) ? value : defaultValue;
+        public static Int64 ToLong(this object helper, Int64 defaultValue) => helper is Int64 value ? value : helper.ToNumber(typeof(Int64)) is Int64 number ? number : Int64.TryParse(helper.ToText(), out value) ? value : defaultValue;
 
-        public static Single ToFloat(this object helper, Single defaultValue) => helper is Single value ? value : Single.TryParse(helper.ToText(), out value) ? value : defaultValue;
+        public static Single ToFloat(this object helper, Single defaultValue) => helper is Single value ? value : helper.ToNumber(typeof(Single)) is Single number ? number : Single.TryParse(helper.ToText(), out value) ? value : defaultValue;
 
-        public static Double ToDouble(this object helper, Double defaultValue) => helper is Double value ? value : Double.TryParse(helper.ToText(), out value) ? value : defaultValue;
+        public static Double ToDouble(this object helper, Double defaultValue) => helper is Double value ? value : helper.ToNumber(typeof(Double)) is Double number ? number : Double.TryParse(helper.ToText(), out value) ? value : defaultValue;
 
-        public static Decimal ToDecimal(this object helper, Decimal defaultValue) => helper is Decimal value ? value : Decimal.TryParse(helper.ToText(), out value) ? value : defaultValue;
+        public static Decimal ToDecimal(this object helper, Decimal defaultValue) => helper is Decimal value ? value : helper.ToNumber(typeof(Decimal)) is Decimal number ? number : Decimal.TryParse(helper.ToText(), out value) ? value : defaultValue;
 
-        public static Int32 ToInt(this object helper, Int32 defaultValue) => helper is Int32 value ? value : Int32.TryParse(helper.ToText(), out value) ? value : defaultValue;
+        public static Int32 ToInt(this object helper, Int32 defaultValue) => helper is Int32 value ? value : helper.ToNumber(typeof(Int32)) is Int32 number ? number : Int32.TryParse(helper.ToText(), out value) ? value : defaultValue;
 
         public static DateTime ToDateTime(this object helper, DateTime defaultValue) => helper is DateTime value ? value : DateTime.TryParse(helper.ToText(), out value) ? value : defaultValue;
 
@@ -118,6 +119,26 @@ namespace System
         /// A null default gives TimeSpan.Zero.
         /// </summary>
         public static TimeSpan ToTimeSpan(this object helper, TimeSpan? defaultValue) => helper is TimeSpan value ? value : TimeSpan.TryParse(helper.ToText(), out value) ? value : defaultValue ?? TimeSpan.Zero;
+
+        /// <summary>
+        /// A number or enum converted to the type as Convert does; anything else, or a value that
+        /// does not fit, gives null.
+        /// </summary>
+        private static object ToNumber(this object helper, Type type)
+        {
+            if (helper is not (Enum or Byte or SByte or Int16 or UInt16 or Int32 or UInt32 or Int64 or UInt64 or Single or Double or Decimal))
+            {
+                return null;
+            }
+            try
+            {
+                return Convert.ChangeType(helper, type);
+            }
+            catch (OverflowException)
+            {
+                return null;
+            }
+        }
 
         /// <summary>
         /// The trimmed text of a value; null and DBNull give "".

@@ -27,6 +27,10 @@ public class ConversionTests
         Assert.Equal(3m, "x".ToDecimal(3m));
         Assert.Equal(-3, nul.ToInt(-3));
         Assert.Equal(0, "9999999999".ToInt());
+        Assert.Equal(5, 5.0m.ToInt());
+        Assert.Equal(12L, 12.00m.ToLong());
+        Assert.Equal(5, DayOfWeek.Friday.ToInt());
+        Assert.Equal(0, 1e20.ToInt());
         var day = new DateTime(2024, 1, 31);
         Assert.Equal(day, day.ToString().ToDateTime());
         Assert.Equal(now, now.ToDateTime());
