@@ -161,9 +161,9 @@ namespace System
                     attributes = propertyInfo.GetCustomAttributes(typeof(ColumnAttribute), true);
                     if (null != attributes)
                     {
-                        // Column names are compared ignoring case. The first property in
-                        // reflection order with a matching attribute wins.
-                        if (attributes.Any(m => ((ColumnAttribute)m).Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                        // Column names are compared ignoring case, and a nameless column matches
+                        // none. The first property in reflection order with a matching attribute wins.
+                        if (attributes.Any(m => string.Equals(((ColumnAttribute)m).Name, name, StringComparison.OrdinalIgnoreCase)))
                         {
                             property = propertyInfo;
                             break;

@@ -13,7 +13,7 @@ public class TypeTests
     public class OrderService : IService, IA { }
     public class Plain : IA, IDependency { }
     public class Only : IDependency { }
-    public class Row { [Column("user_name")] public string Name { get; set; } public int Id { get; set; } }
+    public class Row { [Column(TypeName = "decimal(18,2)")] public decimal Price { get; set; } [Column("user_name")] public string Name { get; set; } public int Id { get; set; } }
 
     [Fact]
     public void FindsInterface()
@@ -47,7 +47,7 @@ public class TypeTests
     {
         Assert.Same(typeof(Row).GetPropertiesCache(), typeof(Row).GetPropertiesCache());
         Assert.Same(typeof(Row).GetPropertyDescriptorCollectionCache(), typeof(Row).GetPropertyDescriptorCollectionCache());
-        Assert.Equal(2, typeof(Row).GetPropertyDescriptorCollectionCache().Count);
+        Assert.Equal(3, typeof(Row).GetPropertyDescriptorCollectionCache().Count);
         Assert.Equal("Name", typeof(Row).GetPropertyByColumnName("USER_NAME").Name);
         Assert.Equal("Id", typeof(Row).GetPropertyByColumnName("Id").Name);
         Assert.Null(typeof(Row).GetPropertyByColumnName("id"));

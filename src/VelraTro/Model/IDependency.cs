@@ -1,7 +1,7 @@
 namespace VelraTro.Model;
 
 /// <summary>
-/// Marker interface of a dependency; TypeExtentions.GetInterface never picks it when a class has another.
+/// Marker interface of a dependency; when TypeExtentions.GetInterface picks it, the first interface the class lists takes its place.
 /// </summary>
 public interface IDependency
 {
