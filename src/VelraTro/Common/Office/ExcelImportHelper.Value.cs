@@ -29,7 +29,7 @@ public static partial class ExcelImportHelper
             return (value == "1" || value == "true").ToString();
         }
 
-        if ((type == typeof(DateTime) || type == typeof(DateTime?)) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var oaDate))
+        if (type == typeof(DateTime) && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var oaDate))
         {
             return DateTime.FromOADate(oaDate).ToString();
         }
