@@ -16,6 +16,13 @@ public class TreeTests
         public IEnumerable<Dept> Subs { get; set; }
     }
 
+    public class Item
+    {
+        public int Id { get; set; }
+        public int? ParentId { get; set; }
+        public IEnumerable<Item> Children { get; set; }
+    }
+
     static List<Node> Nodes() => new() { N(1, 0), N(2, 1), N(3, 1), N(4, 2), N(5, 0) };
     static Node N(int id, int p) => new() { Id = id, ParentId = p };
     static int[] Ids(IEnumerable<Node> l) => l.Select(x => x.Id).ToArray();
@@ -61,6 +68,9 @@ public class TreeTests
         var d = Depts().ToTree(x => x.Subs, x => x.Up, null, new[] { "b" }, x => x.Code).Single();
         Assert.Equal("a", d.Code);
         Assert.Equal("b", d.Subs.Single().Code);
+        var items = new List<Item> { new() { Id = 1 }, new() { Id = 2, ParentId = 1 }, new() { Id = 3 } };
+        var root = items.ToTree(x => x.Children, x => x.ParentId, null, new int?[] { 2 }).Single();
+        Assert.Equal(2, root.Children.Single().Id);
     }
 
     [Fact]

@@ -443,9 +443,8 @@ namespace System.Collections.Generic
                 var item = list.First(it => pkProperty.GetValue(it).ObjToString() == currentId.ObjToString());
                 var pid = parentProperty.GetValue(item);
                 // Converts the stored parent value to TKey, so an int column can be read as a long
-                // key, for example. A null parent value cannot be converted to a value-type TKey
-                // and throws there.
-                currentId = pid is TKey ? (TKey)pid : (TKey)Convert.ChangeType(pid, typeof(TKey));
+                // key, for example. A null parent value gives TKey's default, null for a nullable key.
+                currentId = pid == null ? default : pid is TKey ? (TKey)pid : (TKey)Convert.ChangeType(pid, typeof(TKey));
                 pIds.Add(currentId);
             }
 
