@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using System.Reflection;
 using VelraTro.Common.Office;
 using VelraTro.Model;
 
@@ -61,6 +62,21 @@ public class TypeTests
         Assert.All(types, t => Assert.True(typeof(Attribute).IsAssignableFrom(t) && !t.IsAbstract && t.Assembly == typeof(ImageUrlAttribute).Assembly));
         Assert.Same(types, TypeExtentions.GetChildrenTypes<Attribute>());
         Assert.Equal(new[] { typeof(ImageUrlAttribute) }, typeof(ImageUrlAttribute).GetChildrenTypes());
+    }
+
+    [Fact]
+    public async Task CachedValueTiedToFilesLeavesWhenOneChanges()
+    {
+        // The cache behind GetProperties, whose entries can also be tied to files.
+        var cache = typeof(TypeExtentions).Assembly.GetType("VelraTro.Common.CacheHelper")!;
+        var files = new[] { "a.json", "b.json" }.Select(n => Path.Combine(Directory.CreateTempSubdirectory().FullName, n)).ToArray();
+        foreach (var f in files) File.WriteAllText(f, "{}");
+        cache.GetMethod("Store", BindingFlags.NonPublic | BindingFlags.Static, [typeof(string), typeof(object), typeof(string[])])!.Invoke(null, ["files", "v", files]);
+        var retrieve = cache.GetMethod("Retrieve", BindingFlags.NonPublic | BindingFlags.Static)!.MakeGenericMethod(typeof(string));
+        Assert.Equal("v", retrieve.Invoke(null, ["files"]));
+        File.WriteAllText(files[1], "{ }");
+        for (int i = 0; i < 50 && retrieve.Invoke(null, ["files"]) != null; i++) await Task.Delay(100);
+        Assert.Null(retrieve.Invoke(null, ["files"]));
     }
 
     [Fact]

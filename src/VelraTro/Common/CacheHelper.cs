@@ -7,6 +7,7 @@ using System.Reflection;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Primitives;
 
 namespace VelraTro.Common
 {
@@ -53,7 +54,7 @@ namespace VelraTro.Common
 
         /// <summary>
         /// Entry expires when the watched file changes. A null value removes the key instead of
-        /// storing null.
+        /// storing null. The file provider is disposed when the entry leaves the cache.
         /// </summary>
         internal static void Store(string key, object value, string filename)
         {
@@ -61,7 +62,8 @@ namespace VelraTro.Common
             {
                 PhysicalFileProvider fileProvider = new PhysicalFileProvider(Path.GetDirectoryName(filename));
 
-                _memoryCache.Set(key, value, fileProvider.Watch(Path.GetFileName(filename)));
+                _memoryCache.Set(key, value, new MemoryCacheEntryOptions().AddExpirationToken(fileProvider.Watch(Path.GetFileName(filename)))
+                    .RegisterPostEvictionCallback((k, v, reason, state) => ((IDisposable)state).Dispose(), fileProvider));
             }
             else
             {
@@ -73,12 +75,14 @@ namespace VelraTro.Common
         {
             if (value != null)
             {
-                // Distinct compares provider instances, which are all new objects, so it removes
-                // no duplicate directories.
-                CompositeFileProvider fileProvider = new CompositeFileProvider(filenames.Select(filename => new PhysicalFileProvider(Path.GetDirectoryName(filename))).Distinct());
+                // One provider for each distinct directory, all disposed when the entry leaves the cache.
+                var fileProviders = filenames.Select(Path.GetDirectoryName).Distinct().Select(directory => new PhysicalFileProvider(directory)).ToList();
+                CompositeFileProvider fileProvider = new CompositeFileProvider(fileProviders);
 
-                // The file names are joined with commas into a single watch filter.
-                _memoryCache.Set(key, value, fileProvider.Watch(string.Join(",", filenames.Select(Path.GetFileName).Distinct())));
+                // Each file name is watched on its own, and a change to any of them expires the entry.
+                var changeToken = new CompositeChangeToken(filenames.Select(Path.GetFileName).Distinct().Select(fileProvider.Watch).ToList());
+                _memoryCache.Set(key, value, new MemoryCacheEntryOptions().AddExpirationToken(changeToken)
+                    .RegisterPostEvictionCallback((k, v, reason, state) => ((List<PhysicalFileProvider>)state).ForEach(provider => provider.Dispose()), fileProviders));
             }
             else
             {
