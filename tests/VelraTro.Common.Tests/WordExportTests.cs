@@ -51,7 +51,8 @@ public class WordExportTests
             hp.Header = new Header(P("H ${Name}"));
             var fp = mp.AddNewPart<FooterPart>();
             fp.Footer = new Footer(P("F ${ Born, yyyy-MM-dd }"));
-            mp.Document = new Document(new Body(P("Name: ${Na", "me}!"), P("[${Missing}]"), P("${Photos}"), P("End ${Name}"),
+            mp.Document = new Document(new Body(P("Name: ${Na", "me}!"), P("[${Missing}]"), P("${Na", "me}: ${Pho", "tos}."),
+                new Paragraph(new Run(new RunProperties(new Bold()), new Text("Name:")), new Run(new TabChar(), new Text("${Name}"))), P("End ${Name}"),
                 new SectionProperties(
                     new HeaderReference { Type = HeaderFooterValues.Default, Id = mp.GetIdOfPart(hp) },
                     new FooterReference { Type = HeaderFooterValues.Default, Id = mp.GetIdOfPart(fp) },
@@ -99,8 +100,9 @@ public class WordExportTests
 
         var mp = doc.MainDocumentPart!;
         var texts = mp.Document.Body!.Elements<Paragraph>().Select(p => p.InnerText).ToList();
-        Assert.Equal(["Name: Ann!", "[]", ""], texts.Take(3));
-        Assert.Equal("End Ann", texts[^1]);
+        Assert.Equal(["Name: Ann!", "[]", "Ann: .", " ", "Name:Ann", "End Ann"], texts);
+        var runs = mp.Document.Body!.Elements<Paragraph>().ElementAt(4).Elements<Run>().ToList();
+        Assert.True(runs[0].RunProperties!.Bold != null && runs[1].GetFirstChild<TabChar>() != null);
         Assert.Equal("H Ann", mp.HeaderParts.Single().Header.InnerText);
         Assert.Equal("F " + born.ToString("yyyy-MM-dd"), mp.FooterParts.Single().Footer.InnerText);
         AssertPictures(doc, (2000, 500), (96, 48));

@@ -166,8 +166,6 @@ namespace VelraTro.Common.Office
                     .OrderByDescending(m => m.Index)
                     .ToList();
 
-                string replacedText = combinedText;
-
                 foreach (var match in matchList)
                 {
                     string placeholderKey = match.Groups["key"].Value;
@@ -180,39 +178,19 @@ namespace VelraTro.Common.Office
                         ? await GetValueAsync(mainPart, paragraph, placeholder, placeholderKey, value, format, values, cancellationToken)
                         : String.Empty;
 
-                    // 替换文本中的占位符
-                    replacedText = replacedText.Remove(match.Index, match.Length)
-                                               .Insert(match.Index, replaceValue);
-                }
-
-                // 获取段落中的run元素
-                var runs = paragraph.Descendants<Run>().ToList();
-
-                if (runs.Any())
-                {
-                    var firstRun = runs.First();
-
-                    // 清除首个run中的所有文本节点
-                    foreach (var textElement in firstRun.Descendants<Text>().ToList())
+                    // 替换文本中的占位符: the text node where it starts takes the value and the
+                    // others it spans lose their part, so runs, tabs, breaks and formatting stay.
+                    int offset = 0;
+                    foreach (var text in paragraphBody)
                     {
-                        textElement.Remove();
+                        string content = text.Text ?? string.Empty;
+                        int from = Math.Max(match.Index - offset, 0), to = Math.Min(match.Index + match.Length - offset, content.Length);
+                        if (from < to)
+                        {
+                            text.Text = content.Remove(from, to - from).Insert(from, offset <= match.Index ? replaceValue : string.Empty);
+                        }
+                        offset += content.Length;
                     }
-
-                    // 设置替换后的文本
-                    firstRun.AppendChild(new Text(replacedText));
-
-                    // 移除其余重复run（保留首个run）
-                    for (int i = 1; i < runs.Count; i++)
-                    {
-                        runs[i].Remove();
-                    }
-                }
-                else
-                {
-                    // 无run时兜底创建
-                    var newRun = new Run();
-                    newRun.AppendChild(new Text(replacedText));
-                    paragraph.AppendChild(newRun);
                 }
             }
         }
@@ -444,7 +422,7 @@ namespace VelraTro.Common.Office
                     {
                         if (responseMessage.IsSuccessStatusCode)
                         {
-                            result.ContentType = responseMessage.Content.Headers.ContentType.MediaType;
+                            result.ContentType = responseMessage.Content.Headers.ContentType?.MediaType ?? string.Empty;
                             if (!result.ContentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
                             {
                                 result.ContentType = uri.ToString().ContentType();
@@ -478,6 +456,14 @@ namespace VelraTro.Common.Office
 
                     using (var skBitmap = SkiaSharp.SKBitmap.Decode(tempStream))
                     {
+                        if (skBitmap is null)
+                        {
+                            // Data that cannot be decoded is no picture: its stream is released and none is inserted.
+                            result.Stream.Dispose();
+                            result.Stream = null;
+                            return result;
+                        }
+
                         result.Size = new System.Drawing.Size(skBitmap.Width, skBitmap.Height);
 
                         // Word 文档默认分辨率为 96 DPI
@@ -702,11 +688,17 @@ namespace VelraTro.Common.Office
             // 创建新段落
             var newParagraph = (Paragraph)originalParagraph.CloneNode(true);
 
-            // 查找包含目标文本的Run
-            var targetRun = FindTargetRun(newParagraph, oldValue);
+            // 查找包含目标文本的Run; a placeholder split over several runs takes the first run with text
+            var targetRun = FindTargetRun(newParagraph, oldValue) ?? newParagraph.Descendants<Run>().FirstOrDefault(run => run.Elements<Text>().Any());
             Console.WriteLine($"CreateParagraphWithImages -> newParagraph：[{newParagraph}]，targetRun：[{targetRun}]");
 
             if (targetRun is null) return newParagraph;
+
+            // The new paragraph holds the pictures alone: the text around them stays in the original paragraph.
+            foreach (var run in newParagraph.Descendants<Run>().Where(run => run != targetRun).ToList())
+            {
+                run.Remove();
+            }
 
             // 移除原始文本
             ReplaceTextInRun(targetRun, oldValue);
@@ -742,11 +734,12 @@ namespace VelraTro.Common.Office
         /// <param name="oldValue">要替换的旧文本</param>
         private void ReplaceTextInRun(Run run, string oldValue)
         {
-            // 替换指定Run中的文本
+            // 替换指定Run中的文本: the placeholder becomes a space and the text around it, which the
+            // original paragraph keeps, is dropped
             var texts = run.Descendants<Text>().ToList();
             foreach (var text in texts)
             {
-                text.Text = text.Text.Replace(oldValue, " ", StringComparison.OrdinalIgnoreCase);
+                text.Text = text.Text.Contains(oldValue, StringComparison.OrdinalIgnoreCase) ? " " : string.Empty;
             }
         }
 
@@ -801,9 +794,9 @@ namespace VelraTro.Common.Office
                         // URI格式错误时记录日志
                         Console.WriteLine("图片URL格式无效: " + imageUrl + ", 错误: " + uriEx.Message);
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                     {
-                        // 记录图片加载失败的日志
+                        // 记录图片加载失败的日志; a cancellation goes on to the caller
                         Console.WriteLine("插入图片时发生错误: " + ex.Message);
                     }
                 }
