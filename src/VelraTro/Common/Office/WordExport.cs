@@ -60,6 +60,7 @@ namespace VelraTro.Common.Office
         /// </summary>
         /// <param name="templatePath">模板文件路径</param>
         /// <exception cref="ArgumentNullException">模板路径为空时抛出</exception>
+        /// <exception cref="FileNotFoundException">模板文件不存在时抛出</exception>
         public WordExport(string templatePath)
         {
             if (string.IsNullOrWhiteSpace(templatePath)) throw new ArgumentNullException(nameof(templatePath));
@@ -78,6 +79,7 @@ namespace VelraTro.Common.Office
 
                 _stream.Position = 0;
             }
+            else throw new FileNotFoundException("Template file not found.", templatePath);
         }
 
         /// <summary>
@@ -411,7 +413,7 @@ namespace VelraTro.Common.Office
 
                 if (result.ContentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
                 {
-                    result.Stream = new FileStream(uri.LocalPath, FileMode.Open);
+                    result.Stream = new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read);
                 }
             }
             else
