@@ -39,9 +39,7 @@ public static class BaseWebRequestExtentions
     {
         var result = default(T);
 
-        var text = string.Empty;
-
-        text = new Uri(request.URL).UploadByFormData(typeName, stream, fileName, null);
+        var text = new Uri(request.URL).UploadByFormData(typeName, stream, fileName, null);
 
         // Only trimmed text that starts and ends with matching braces or brackets is parsed; blank
         // or other replies, such as plain text or HTML errors, return default for T instead of

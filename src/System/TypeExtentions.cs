@@ -234,8 +234,7 @@ namespace System
         /// <returns></returns>
         public static bool Implemented(this Type type, Type interfaceType)
         {
-            IEnumerable<Type>? types = null;
-            types = type?.GetTypeInfo()?.ImplementedInterfaces;
+            IEnumerable<Type>? types = type?.GetTypeInfo()?.ImplementedInterfaces;
             // Only exact type equality counts. A closed generic interface does not match its open
             // definition. A null type returns false.
             return null != types && types.Any(t => t != null && t == interfaceType);

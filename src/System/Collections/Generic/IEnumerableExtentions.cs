@@ -76,12 +76,10 @@ namespace System.Collections.Generic
         /// <returns></returns>
         public static IEnumerable<T> ToTree<T, TKey>(this IEnumerable<T> list, string childPropertyName, string parentIdPropertyName, TKey rootValue, string primaryKeyPropertyName)
         {
-            var primaryKey = primaryKeyPropertyName;
-
             var childPropertyExpression = ExpressionBuilderHelper.CreateExpressionSelectField(typeof(T), childPropertyName, typeof(IEnumerable<T>)) as Expression<Func<T, IEnumerable<T>>>;
             var parentIdExpression = ExpressionBuilderHelper.CreateExpressionSelectFieldObject(typeof(T), parentIdPropertyName) as Expression<Func<T, object>>;
 
-            return GetTreeRoot(childPropertyExpression, parentIdExpression, primaryKey, list, rootValue) ?? new List<T>();
+            return GetTreeRoot(childPropertyExpression, parentIdExpression, primaryKeyPropertyName, list, rootValue) ?? new List<T>();
         }
 
         /// <summary>
