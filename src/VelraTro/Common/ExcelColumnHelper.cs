@@ -30,7 +30,7 @@ namespace VelraTro.Common
             return _columnNameCache.GetOrAdd(columnIndex, index =>
             {
                 // For indexes below 26, the single letter needs no loop.
-                if (index < 26) // 如果列索引小于 26，直接返回字母
+                if (index < Base) // 如果列索引小于 26，直接返回字母
                 {
                     return ((char)(FirstChar + index)).ToString();
                 }

@@ -11,12 +11,12 @@ public class Point
     }
 
     /// <summary>
-    /// From 0,1,`,N
+    /// From 0,1,...,N
     /// </summary>
     public int CellIndex { get; set; }
 
     /// <summary>
-    /// From 0,1,`,N
+    /// From 0,1,...,N
     /// </summary>
     public int RowIndex { get; set; }
 
