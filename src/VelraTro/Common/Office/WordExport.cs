@@ -430,7 +430,7 @@ namespace VelraTro.Common.Office
                                 result.ContentType = uri.ToString().ContentType();
                             }
 
-                            result.Extension = result.ContentType.ExtensionByMineType(); ;
+                            result.Extension = result.ContentType.ExtensionByMineType();
 
                             if (result.ContentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase))
                             {
@@ -518,7 +518,7 @@ namespace VelraTro.Common.Office
 
             if (section is null)
             {
-                return DefaultA4SizeEmu();
+                return DefaultLetterSizeEmu();
             }
 
             // 页面尺寸（TWIP单位）
@@ -809,7 +809,7 @@ namespace VelraTro.Common.Office
         /// 获取默认页面可用尺寸（EMU单位）
         /// </summary>
         /// <returns>默认页面可用尺寸</returns>
-        private static (long Width, long Height) DefaultA4SizeEmu()
+        private static (long Width, long Height) DefaultLetterSizeEmu()
         {
             // 默认页面尺寸减去1英寸页边距（TWIP），再转换为EMU (TWIP * 635)
             long availableWidthTwips = 9360L;
